@@ -1,0 +1,6 @@
+namespace MsiCleaner
+{
+    public partial class App
+    {
+    }
+}
