@@ -1,0 +1,340 @@
+/*
+ * Stand-in for Windows Installer's msi.dll, for running MsiService on Linux.
+ *
+ * .NET looks for DllImport("msi.dll") as libmsi.dll.so in the program's folder. The calls that
+ * MsiService makes do real work on real .msi files through Debian's libmsi. Strings come as UTF-8
+ * char*, the view's query as UTF-16, buffer sizes in characters. Handles are small numbers of
+ * this file's own. Not thread-safe: the tests run one at a time.
+ */
+#include <stdint.h>
+#include <stdio.h>
+#include <string.h>
+#include <libmsi.h>
+
+#define ERROR_SUCCESS 0u
+#define ERROR_INVALID_HANDLE 6u
+#define ERROR_INVALID_PARAMETER 87u
+#define ERROR_OPEN_FAILED 110u
+#define ERROR_MORE_DATA 234u
+#define ERROR_NO_MORE_ITEMS 259u
+#define ERROR_BAD_QUERY_SYNTAX 1615u
+#define ERROR_FUNCTION_FAILED 1627u
+#define ERROR_INSTALL_PACKAGE_OPEN_FAILED 1619u
+
+#define MSIMODIFY_REPLACE 4
+
+typedef uintptr_t MSIHANDLE;
+
+enum kind { FREE, PACKAGE, DATABASE, VIEW, RECORD };
+
+/* One open handle: its object; for a database opened to write, its path; for a view, the
+ * database, query text and execute record that MsiViewModify writes back through. */
+struct slot {
+    enum kind kind;
+    GObject *obj;
+    LibmsiDatabase *db;
+    char *text;
+    LibmsiRecord *params;
+};
+
+#define SLOTS 1024
+static struct slot slots[SLOTS];
+static int ui_level = 1;
+
+static MSIHANDLE add_handle(enum kind kind, gpointer obj)
+{
+    for (int i = 0; i < SLOTS; i++) {
+        if (slots[i].kind == FREE) {
+            slots[i] = (struct slot){ kind, obj, NULL, NULL, NULL };
+            return i + 1;
+        }
+    }
+    g_object_unref(obj);
+    return 0;
+}
+
+static struct slot *get_handle(MSIHANDLE h, enum kind kind)
+{
+    if (h == 0 || h > SLOTS || slots[h - 1].kind != kind)
+        return NULL;
+    return &slots[h - 1];
+}
+
+/* The buffer rule of MsiGetProperty and MsiGetProductInfoEx: the length in characters goes to
+ * *pcch; the value is copied only when it fits with its null. */
+static unsigned copy_out(const char *value, char *buf, int *pcch)
+{
+    if (pcch == NULL)
+        return ERROR_INVALID_PARAMETER;
+    int len = value ? (int)g_utf8_strlen(value, -1) : 0;
+    if (len > 0 && len + 1 > *pcch) {
+        *pcch = len;
+        return ERROR_MORE_DATA;
+    }
+    if (*pcch > 0 && buf != NULL)
+        strcpy(buf, value ? value : "");
+    *pcch = len;
+    return ERROR_SUCCESS;
+}
+
+/* The Value of one Property row, or NULL where the table has none. */
+static char *read_property(LibmsiDatabase *db, const char *name)
+{
+    char *value = NULL;
+    LibmsiQuery *query = libmsi_query_new(db, "SELECT `Value` FROM `Property` WHERE `Property` = ?", NULL);
+    LibmsiRecord *params = libmsi_record_new(1);
+    libmsi_record_set_string(params, 1, name);
+    if (query && libmsi_query_execute(query, params, NULL)) {
+        LibmsiRecord *row = libmsi_query_fetch(query, NULL);
+        if (row) {
+            value = libmsi_record_get_string(row, 1);
+            g_object_unref(row);
+        }
+    }
+    g_object_unref(params);
+    if (query)
+        g_object_unref(query);
+    return value;
+}
+
+int MsiSetInternalUI(int level, void **window)
+{
+    int old = ui_level;
+    ui_level = level;
+    return old;
+}
+
+unsigned MsiOpenPackageEx(const char *path, unsigned flags, MSIHANDLE *handle)
+{
+    if (path == NULL || handle == NULL)
+        return ERROR_INVALID_PARAMETER;
+    LibmsiDatabase *db = libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, NULL);
+    if (db == NULL)
+        return ERROR_INSTALL_PACKAGE_OPEN_FAILED;
+    *handle = add_handle(PACKAGE, db);
+    return ERROR_SUCCESS;
+}
+
+unsigned MsiGetProperty(MSIHANDLE install, const char *name, char *buf, int *pcch)
+{
+    struct slot *package = get_handle(install, PACKAGE);
+    if (package == NULL)
+        return ERROR_INVALID_HANDLE;
+    if (name == NULL)
+        return ERROR_INVALID_PARAMETER;
+    char *value = read_property(LIBMSI_DATABASE(package->obj), name);
+    unsigned result = copy_out(value, buf, pcch);
+    g_free(value);
+    return result;
+}
+
+unsigned MsiOpenDatabase(const char *path, intptr_t persist, MSIHANDLE *handle)
+{
+    if (path == NULL || handle == NULL || (persist != 0 && persist != 1))
+        return ERROR_INVALID_PARAMETER;
+    /* libmsi writes a commit to its own output file, which then takes the package's place; a
+     * database closed without a commit leaves the package as it was. */
+    char *output = persist == 0 ? NULL : g_strconcat(path, ".commit", NULL);
+    guint flags = persist == 0 ? LIBMSI_DB_FLAGS_READONLY : LIBMSI_DB_FLAGS_TRANSACT;
+    LibmsiDatabase *db = libmsi_database_new(path, flags, output, NULL);
+    g_free(output);
+    if (db == NULL)
+        return ERROR_OPEN_FAILED;
+    *handle = add_handle(DATABASE, db);
+    if (*handle && persist != 0)
+        slots[*handle - 1].text = g_strdup(path);
+    return ERROR_SUCCESS;
+}
+
+unsigned MsiDatabaseOpenView(MSIHANDLE database, const gunichar2 *query, MSIHANDLE *handle)
+{
+    struct slot *db = get_handle(database, DATABASE);
+    if (db == NULL)
+        return ERROR_INVALID_HANDLE;
+    if (query == NULL || handle == NULL)
+        return ERROR_INVALID_PARAMETER;
+    char *sql = g_utf16_to_utf8(query, -1, NULL, NULL, NULL);
+    LibmsiQuery *view = sql ? libmsi_query_new(LIBMSI_DATABASE(db->obj), sql, NULL) : NULL;
+    if (view == NULL) {
+        g_free(sql);
+        return ERROR_BAD_QUERY_SYNTAX;
+    }
+    *handle = add_handle(VIEW, view);
+    if (*handle) {
+        slots[*handle - 1].db = LIBMSI_DATABASE(db->obj);
+        slots[*handle - 1].text = sql;
+    }
+    return ERROR_SUCCESS;
+}
+
+unsigned MsiViewExecute(MSIHANDLE view, MSIHANDLE record)
+{
+    struct slot *v = get_handle(view, VIEW);
+    struct slot *r = get_handle(record, RECORD);
+    if (v == NULL || (record != 0 && r == NULL))
+        return ERROR_INVALID_HANDLE;
+    LibmsiRecord *params = r ? LIBMSI_RECORD(r->obj) : NULL;
+    if (!libmsi_query_execute(LIBMSI_QUERY(v->obj), params, NULL))
+        return ERROR_FUNCTION_FAILED;
+    if (v->params)
+        g_object_unref(v->params);
+    v->params = params ? g_object_ref(params) : NULL;
+    return ERROR_SUCCESS;
+}
+
+unsigned MsiViewFetch(MSIHANDLE view, MSIHANDLE *record)
+{
+    struct slot *v = get_handle(view, VIEW);
+    if (v == NULL)
+        return ERROR_INVALID_HANDLE;
+    if (record == NULL)
+        return ERROR_INVALID_PARAMETER;
+    LibmsiRecord *row = libmsi_query_fetch(LIBMSI_QUERY(v->obj), NULL);
+    if (row == NULL)
+        return ERROR_NO_MORE_ITEMS;
+    *record = add_handle(RECORD, row);
+    return ERROR_SUCCESS;
+}
+
+/* Finds word as a keyword of sql outside quotes, or returns NULL. */
+static const char *find_keyword(const char *sql, const char *word)
+{
+    size_t n = strlen(word);
+    char quote = 0;
+    for (const char *p = sql; *p; p++) {
+        if (quote) {
+            if (*p == quote)
+                quote = 0;
+        } else if (*p == '`' || *p == '\'') {
+            quote = *p;
+        } else if ((p == sql || g_ascii_isspace(p[-1])) && g_ascii_strncasecmp(p, word, n) == 0
+                   && g_ascii_isspace(p[n])) {
+            return p;
+        }
+    }
+    return NULL;
+}
+
+/* Copies the non-null fields of from into to, as strings, from field first on: libmsi reads a
+ * string field as the integer it spells where an integer column asks for one. */
+static void copy_fields(LibmsiRecord *from, LibmsiRecord *to, guint first)
+{
+    guint count = from ? libmsi_record_get_field_count(from) : 0;
+    for (guint i = 1; i <= count; i++) {
+        if (!libmsi_record_is_null(from, i)) {
+            char *value = libmsi_record_get_string(from, i);
+            libmsi_record_set_string(to, first + i - 1, value);
+            g_free(value);
+        }
+    }
+}
+
+/* MSIMODIFY_REPLACE with the primary keys unchanged: the view's columns are written back with
+ * an UPDATE of the row that the view selected, by its own WHERE and execute parameters. */
+static unsigned replace_row(struct slot *v, LibmsiRecord *row)
+{
+    const char *from = find_keyword(v->text, "FROM");
+    if (from == NULL)
+        return ERROR_INVALID_PARAMETER;
+    const char *where = find_keyword(from, "WHERE");
+    char *table = g_strstrip(where ? g_strndup(from + 4, where - from - 4) : g_strdup(from + 4));
+    LibmsiRecord *names = libmsi_query_get_column_info(LIBMSI_QUERY(v->obj), LIBMSI_COL_INFO_NAMES, NULL);
+    guint columns = names ? libmsi_record_get_field_count(names) : 0;
+    guint extra = v->params ? libmsi_record_get_field_count(v->params) : 0;
+    GString *sql = g_string_new(NULL);
+    g_string_printf(sql, "UPDATE %s SET ", table);
+    for (guint i = 1; i <= columns; i++) {
+        char *name = libmsi_record_get_string(names, i);
+        g_string_append_printf(sql, "%s`%s` = ?", i > 1 ? ", " : "", name);
+        g_free(name);
+    }
+    if (where)
+        g_string_append_printf(sql, " %s", where);
+    LibmsiRecord *values = libmsi_record_new(columns + extra);
+    copy_fields(row, values, 1);
+    copy_fields(v->params, values, columns + 1);
+    LibmsiQuery *update = columns > 0 ? libmsi_query_new(v->db, sql->str, NULL) : NULL;
+    gboolean done = update && libmsi_query_execute(update, values, NULL);
+    if (update)
+        g_object_unref(update);
+    if (names)
+        g_object_unref(names);
+    g_object_unref(values);
+    g_string_free(sql, TRUE);
+    g_free(table);
+    return done ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
+}
+
+unsigned MsiViewModify(MSIHANDLE view, int mode, MSIHANDLE record)
+{
+    struct slot *v = get_handle(view, VIEW);
+    struct slot *r = get_handle(record, RECORD);
+    if (v == NULL || r == NULL)
+        return ERROR_INVALID_HANDLE;
+    if (mode != MSIMODIFY_REPLACE)
+        return ERROR_INVALID_PARAMETER;
+    return replace_row(v, LIBMSI_RECORD(r->obj));
+}
+
+unsigned MsiViewClose(MSIHANDLE view)
+{
+    struct slot *v = get_handle(view, VIEW);
+    if (v == NULL)
+        return ERROR_INVALID_HANDLE;
+    return libmsi_query_close(LIBMSI_QUERY(v->obj), NULL) ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
+}
+
+unsigned MsiDatabaseCommit(MSIHANDLE database)
+{
+    struct slot *db = get_handle(database, DATABASE);
+    if (db == NULL)
+        return ERROR_INVALID_HANDLE;
+    if (db->text == NULL)
+        return ERROR_SUCCESS;
+    if (!libmsi_database_commit(LIBMSI_DATABASE(db->obj), NULL))
+        return ERROR_FUNCTION_FAILED;
+    char *output = g_strconcat(db->text, ".commit", NULL);
+    int moved = rename(output, db->text);
+    g_free(output);
+    return moved == 0 ? ERROR_SUCCESS : ERROR_FUNCTION_FAILED;
+}
+
+unsigned MsiCreateRecord(unsigned count)
+{
+    return (unsigned)add_handle(RECORD, libmsi_record_new(count));
+}
+
+unsigned MsiRecordSetString(MSIHANDLE record, int field, const char *value)
+{
+    struct slot *r = get_handle(record, RECORD);
+    if (r == NULL)
+        return ERROR_INVALID_HANDLE;
+    if (field < 0 || !libmsi_record_set_string(LIBMSI_RECORD(r->obj), field, value))
+        return ERROR_INVALID_PARAMETER;
+    return ERROR_SUCCESS;
+}
+
+unsigned MsiRecordSetInteger(MSIHANDLE record, int field, int value)
+{
+    struct slot *r = get_handle(record, RECORD);
+    if (r == NULL)
+        return ERROR_INVALID_HANDLE;
+    if (field < 0 || !libmsi_record_set_int(LIBMSI_RECORD(r->obj), field, value))
+        return ERROR_INVALID_PARAMETER;
+    return ERROR_SUCCESS;
+}
+
+unsigned MsiCloseHandle(MSIHANDLE handle)
+{
+    if (handle == 0)
+        return ERROR_SUCCESS;
+    if (handle > SLOTS || slots[handle - 1].kind == FREE)
+        return ERROR_INVALID_HANDLE;
+    struct slot *s = &slots[handle - 1];
+    g_object_unref(s->obj);
+    if (s->params)
+        g_object_unref(s->params);
+    g_free(s->text);
+    s->kind = FREE;
+    return ERROR_SUCCESS;
+}
