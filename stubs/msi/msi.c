@@ -5,6 +5,10 @@
  * MsiService makes do real work on real .msi files through Debian's libmsi. Strings come as UTF-8
  * char*, the view's query as UTF-16, buffer sizes in characters. Handles are small numbers of
  * this file's own. Not thread-safe: the tests run one at a time.
+ *
+ * Windows Installer's record of installed products is kept in a folder ($MSI_STUB_DIR, else
+ * ~/.msi-stub), one folder a ProductCode with the product's local package and where it came from
+ * and when. It copies no program files.
  */
 #include <stdint.h>
 #include <stdio.h>
@@ -19,9 +23,15 @@
 #define ERROR_NO_MORE_ITEMS 259u
 #define ERROR_BAD_QUERY_SYNTAX 1615u
 #define ERROR_FUNCTION_FAILED 1627u
+#define ERROR_UNKNOWN_PRODUCT 1605u
+#define ERROR_UNKNOWN_PROPERTY 1608u
 #define ERROR_INSTALL_PACKAGE_OPEN_FAILED 1619u
+#define ERROR_INSTALL_FAILURE 1603u
+#define ERROR_INSTALL_PACKAGE_INVALID 1620u
 
 #define MSIMODIFY_REPLACE 4
+#define INSTALLSTATE_ABSENT 2
+#define INSTALLLOGATTRIBUTES_APPEND 1
 
 typedef uintptr_t MSIHANDLE;
 
@@ -40,6 +50,8 @@ struct slot {
 #define SLOTS 1024
 static struct slot slots[SLOTS];
 static int ui_level = 1;
+static char *log_path;
+static int log_append;
 
 static MSIHANDLE add_handle(enum kind kind, gpointer obj)
 {
@@ -337,4 +349,254 @@ unsigned MsiCloseHandle(MSIHANDLE handle)
     g_free(s->text);
     s->kind = FREE;
     return ERROR_SUCCESS;
+}
+
+/* The file name of an installed product's local package, or of its install record. */
+static char *product_file(const char *product, const char *name)
+{
+    const char *dir = g_getenv("MSI_STUB_DIR");
+    if (dir != NULL)
+        return g_build_filename(dir, product, name, NULL);
+    return g_build_filename(g_get_home_dir(), ".msi-stub", product, name, NULL);
+}
+
+/* The local package of an installed product, or NULL where it isn't installed. */
+static LibmsiDatabase *open_product(const char *product)
+{
+    char *path = product_file(product, "package.msi");
+    LibmsiDatabase *db = g_file_test(path, G_FILE_TEST_IS_REGULAR)
+        ? libmsi_database_new(path, LIBMSI_DB_FLAGS_READONLY, NULL, NULL) : NULL;
+    g_free(path);
+    return db;
+}
+
+static int compare_names(gconstpointer a, gconstpointer b)
+{
+    return strcmp(*(char *const *)a, *(char *const *)b);
+}
+
+/* The index-th installed product in ProductCode order, of upgrade where it isn't NULL. */
+static char *find_product(int index, const char *upgrade)
+{
+    char *store = product_file("", "");
+    GDir *dir = g_dir_open(store, 0, NULL);
+    GPtrArray *codes = g_ptr_array_new_with_free_func(g_free);
+    for (const char *name; dir && (name = g_dir_read_name(dir)) != NULL; )
+        g_ptr_array_add(codes, g_strdup(name));
+    g_ptr_array_sort(codes, compare_names);
+    char *found = NULL;
+    for (guint i = 0; i < codes->len && found == NULL; i++) {
+        LibmsiDatabase *db = open_product(codes->pdata[i]);
+        if (db == NULL)
+            continue;
+        char *code = upgrade ? read_property(db, "UpgradeCode") : NULL;
+        if ((upgrade == NULL || g_strcmp0(code, upgrade) == 0) && index-- == 0)
+            found = g_strdup(codes->pdata[i]);
+        g_free(code);
+        g_object_unref(db);
+    }
+    if (dir)
+        g_dir_close(dir);
+    g_ptr_array_free(codes, TRUE);
+    g_free(store);
+    return found;
+}
+
+static void write_log(const char *action, const char *product, const char *name, const char *command_line, unsigned result)
+{
+    FILE *log = log_path ? fopen(log_path, log_append ? "a" : "w") : NULL;
+    if (log == NULL)
+        return;
+    fprintf(log, "%s %s (%s), command line: %s, result: %u\n", action, product ? product : "",
+            name ? name : "", command_line ? command_line : "", result);
+    fclose(log);
+}
+
+unsigned MsiEnableLog(unsigned mode, const char *file, unsigned attributes)
+{
+    g_free(log_path);
+    log_path = g_strdup(file);
+    log_append = attributes & INSTALLLOGATTRIBUTES_APPEND;
+    return ERROR_SUCCESS;
+}
+
+/* Keeps a copy of the package as the product's local package, and beside it the package's path
+ * and the day; installing a product again replaces them. */
+static unsigned install(const char *package, const char *product)
+{
+    char *dir = product_file(product, "");
+    char *local = product_file(product, "package.msi");
+    char *record = product_file(product, "install");
+    char *source = g_canonicalize_filename(package, NULL);
+    GDateTime *now = g_date_time_new_now_local();
+    char *day = g_date_time_format(now, "%Y%m%d");
+    char *text = g_strdup_printf("%s\n%s\n", source, day);
+    gchar *data = NULL;
+    gsize size = 0;
+    gboolean done = g_mkdir_with_parents(dir, 0755) == 0
+        && g_file_get_contents(package, &data, &size, NULL)
+        && g_file_set_contents(local, data, size, NULL)
+        && g_file_set_contents(record, text, -1, NULL);
+    g_free(data);
+    g_free(text);
+    g_free(day);
+    g_date_time_unref(now);
+    g_free(source);
+    g_free(record);
+    g_free(local);
+    g_free(dir);
+    return done ? ERROR_SUCCESS : ERROR_INSTALL_FAILURE;
+}
+
+unsigned MsiInstallProduct(const char *package, const char *command_line)
+{
+    if (package == NULL)
+        return ERROR_INVALID_PARAMETER;
+    LibmsiDatabase *db = libmsi_database_new(package, LIBMSI_DB_FLAGS_READONLY, NULL, NULL);
+    if (db == NULL)
+        return ERROR_INSTALL_PACKAGE_OPEN_FAILED;
+    char *product = read_property(db, "ProductCode");
+    char *name = read_property(db, "ProductName");
+    g_object_unref(db);
+    unsigned result = product && *product ? install(package, product) : ERROR_INSTALL_PACKAGE_INVALID;
+    write_log("Install", product, name, command_line, result);
+    g_free(name);
+    g_free(product);
+    return result;
+}
+
+unsigned MsiConfigureProductEx(const char *product, int level, int state, const char *command_line)
+{
+    if (product == NULL || state != INSTALLSTATE_ABSENT)
+        return ERROR_INVALID_PARAMETER;
+    LibmsiDatabase *db = open_product(product);
+    char *name = db ? read_property(db, "ProductName") : NULL;
+    unsigned result = ERROR_UNKNOWN_PRODUCT;
+    if (db) {
+        g_object_unref(db);
+        char *local = product_file(product, "package.msi");
+        char *record = product_file(product, "install");
+        char *dir = product_file(product, "");
+        result = remove(local) == 0 ? ERROR_SUCCESS : ERROR_INSTALL_FAILURE;
+        remove(record);
+        remove(dir);
+        g_free(dir);
+        g_free(record);
+        g_free(local);
+    }
+    write_log("Uninstall", product, name, command_line, result);
+    g_free(name);
+    return result;
+}
+
+static unsigned enum_products(int index, const char *upgrade, char *buf)
+{
+    if (index < 0 || buf == NULL)
+        return ERROR_INVALID_PARAMETER;
+    char *product = find_product(index, upgrade);
+    if (product == NULL)
+        return ERROR_NO_MORE_ITEMS;
+    g_strlcpy(buf, product, 39);
+    g_free(product);
+    return ERROR_SUCCESS;
+}
+
+unsigned MsiEnumProducts(int index, char *buf)
+{
+    return enum_products(index, NULL, buf);
+}
+
+unsigned MsiEnumRelatedProducts(const char *upgrade, int reserved, int index, char *buf)
+{
+    if (upgrade == NULL || reserved != 0)
+        return ERROR_INVALID_PARAMETER;
+    return enum_products(index, upgrade, buf);
+}
+
+/* Line line (0 the source package's path, 1 the install day) of a product's install record. */
+static char *record_line(const char *product, int line)
+{
+    char *record = product_file(product, "install");
+    char *text = NULL;
+    char *value = NULL;
+    if (g_file_get_contents(record, &text, NULL, NULL)) {
+        char **lines = g_strsplit(text, "\n", 3);
+        value = g_strdup(lines[0] && line < 2 ? lines[line] : NULL);
+        g_strfreev(lines);
+    }
+    g_free(text);
+    g_free(record);
+    return value;
+}
+
+/* The value of one product property, from the local package and the install record; NULL with
+ * *known FALSE for a name that is no product property. */
+static char *product_info(LibmsiDatabase *db, const char *product, const char *property, gboolean *known)
+{
+    static const char *const from_package[][2] = {
+        { "InstalledProductName", "ProductName" }, { "ProductName", "ProductName" },
+        { "VersionString", "ProductVersion" }, { "Publisher", "Manufacturer" },
+        { "Language", "ProductLanguage" }, { "HelpLink", "ARPHELPLINK" },
+        { "HelpTelephone", "ARPHELPTELEPHONE" }, { "URLInfoAbout", "ARPURLINFOABOUT" },
+        { "URLUpdateInfo", "ARPURLUPDATEINFO" }, { "InstallLocation", "ARPINSTALLLOCATION" },
+        { "ProductIcon", "ARPPRODUCTICON" },
+    };
+    *known = TRUE;
+    for (gsize i = 0; i < G_N_ELEMENTS(from_package); i++) {
+        if (strcmp(property, from_package[i][0]) == 0)
+            return read_property(db, from_package[i][1]);
+    }
+    if (strcmp(property, "Version") == 0 || strcmp(property, "VersionMajor") == 0
+        || strcmp(property, "VersionMinor") == 0) {
+        char *version = read_property(db, "ProductVersion");
+        unsigned major = 0, minor = 0, build = 0;
+        if (version)
+            sscanf(version, "%u.%u.%u", &major, &minor, &build);
+        g_free(version);
+        if (property[7] == 'M')
+            return g_strdup_printf("%u", property[8] == 'a' ? major : minor);
+        return g_strdup_printf("%u", major << 24 | minor << 16 | build);
+    }
+    if (strcmp(property, "PackageCode") == 0) {
+        LibmsiSummaryInfo *info = libmsi_summary_info_new(db, 0, NULL);
+        char *code = info ? g_strdup(libmsi_summary_info_get_string(info, LIBMSI_PROPERTY_UUID, NULL)) : NULL;
+        if (info)
+            g_object_unref(info);
+        return code;
+    }
+    if (strcmp(property, "LocalPackage") == 0)
+        return product_file(product, "package.msi");
+    if (strcmp(property, "InstallSource") == 0 || strcmp(property, "PackageName") == 0) {
+        char *source = record_line(product, 0);
+        char *part = source == NULL ? NULL
+            : property[0] == 'I' ? g_path_get_dirname(source) : g_path_get_basename(source);
+        g_free(source);
+        return part;
+    }
+    if (strcmp(property, "InstallDate") == 0)
+        return record_line(product, 1);
+    const char *const fixed[][2] = {
+        { "State", "5" }, { "AssignmentType", "1" }, { "Transforms", "" }, { "AuthorizedLUAApp", "0" },
+    };
+    for (gsize i = 0; i < G_N_ELEMENTS(fixed); i++) {
+        if (strcmp(property, fixed[i][0]) == 0)
+            return g_strdup(fixed[i][1]);
+    }
+    *known = FALSE;
+    return NULL;
+}
+
+unsigned MsiGetProductInfoEx(const char *product, const char *sid, int context, const char *property, char *buf, int *pcch)
+{
+    if (product == NULL || property == NULL)
+        return ERROR_INVALID_PARAMETER;
+    LibmsiDatabase *db = open_product(product);
+    if (db == NULL)
+        return ERROR_UNKNOWN_PRODUCT;
+    gboolean known;
+    char *value = product_info(db, product, property, &known);
+    g_object_unref(db);
+    unsigned result = known ? copy_out(value, buf, pcch) : ERROR_UNKNOWN_PROPERTY;
+    g_free(value);
+    return result;
 }
