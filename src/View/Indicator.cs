@@ -43,10 +43,10 @@ namespace MsiCleaner.View
         {
             animationTimer.Stop();
             // Twelve 30-degree steps make one rotation, so the interval between steps is 60000 /
-            // 12 / rpm = 5000 / rpm ms; this formula uses 6000 / rpm, which gives 100 ms per step
-            // at the default of 60 rpm. A value of 0 makes the division infinite, and the int cast
-            // of that does not give a meaningful interval.
-            animationTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)(6000 / RotationsPerMinute));
+            // 12 / rpm = 5000 / rpm ms, which turns once a second at the default of 60 rpm. A value
+            // of 0 makes the division infinite, and the int cast of that does not give a
+            // meaningful interval.
+            animationTimer.Interval = new TimeSpan(0, 0, 0, 0, (int)(5000 / RotationsPerMinute));
             // Paired with the -= in StopSpinning; adding the handler twice without a stop in
             // between would make each tick advance twice.
             animationTimer.Tick += HandleAnimationTick;
