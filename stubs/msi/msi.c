@@ -21,13 +21,13 @@
 #define ERROR_OPEN_FAILED 110u
 #define ERROR_MORE_DATA 234u
 #define ERROR_NO_MORE_ITEMS 259u
-#define ERROR_BAD_QUERY_SYNTAX 1615u
-#define ERROR_FUNCTION_FAILED 1627u
+#define ERROR_INSTALL_FAILURE 1603u
 #define ERROR_UNKNOWN_PRODUCT 1605u
 #define ERROR_UNKNOWN_PROPERTY 1608u
+#define ERROR_BAD_QUERY_SYNTAX 1615u
 #define ERROR_INSTALL_PACKAGE_OPEN_FAILED 1619u
-#define ERROR_INSTALL_FAILURE 1603u
 #define ERROR_INSTALL_PACKAGE_INVALID 1620u
+#define ERROR_FUNCTION_FAILED 1627u
 
 #define MSIMODIFY_REPLACE 4
 #define INSTALLSTATE_ABSENT 2
@@ -553,8 +553,10 @@ static char *product_info(LibmsiDatabase *db, const char *product, const char *p
         if (version)
             sscanf(version, "%u.%u.%u", &major, &minor, &build);
         g_free(version);
-        if (property[7] == 'M')
-            return g_strdup_printf("%u", property[8] == 'a' ? major : minor);
+        if (strcmp(property, "VersionMajor") == 0)
+            return g_strdup_printf("%u", major);
+        if (strcmp(property, "VersionMinor") == 0)
+            return g_strdup_printf("%u", minor);
         return g_strdup_printf("%u", major << 24 | minor << 16 | build);
     }
     if (strcmp(property, "PackageCode") == 0) {
@@ -568,8 +570,8 @@ static char *product_info(LibmsiDatabase *db, const char *product, const char *p
         return product_file(product, "package.msi");
     if (strcmp(property, "InstallSource") == 0 || strcmp(property, "PackageName") == 0) {
         char *source = record_line(product, 0);
-        char *part = source == NULL ? NULL
-            : property[0] == 'I' ? g_path_get_dirname(source) : g_path_get_basename(source);
+        char *part = source == NULL ? NULL : strcmp(property, "InstallSource") == 0
+            ? g_path_get_dirname(source) : g_path_get_basename(source);
         g_free(source);
         return part;
     }
