@@ -32,6 +32,9 @@ namespace MsiCleaner.Tests
             Assert.NotEqual(0u, MsiService.SetMsiProperty(path, "ARPHELPLINK", "http://localhost/").Win32Error);
             Assert.Equal(before, File.ReadAllBytes(path));
             Assert.Null(MsiService.GetMsiProperty(path, "ARPHELPLINK").Value);
+
+            Assert.NotEqual(MsiError.None, MsiService.SetMsiProperty(path, "ProductName", 1.5).MsiError);
+            Assert.Equal("Renamed demo", MsiService.GetMsiProperty(path, "ProductName").Value);
         }
 
         [Fact]

@@ -20,12 +20,13 @@ namespace MsiCleaner.Model
         /// </summary>
         private static readonly uint ERROR_SUCCESS = 0;
         private static readonly uint ERROR_MORE_DATA = 234;
+        private static readonly uint ERROR_FUNCTION_FAILED = 1627;
         /// <summary>
-        /// Field 0 of a fetched record is passed the property name and field 1 the value that
+        /// Field 1 of a fetched record is passed the property name and field 2 the value that
         /// replaces it.
         /// </summary>
-        private static readonly int PROPERTY_RECORD_NAME = 0;
-        private static readonly int PROPERTY_RECORD_VALUE = 1;        
+        private static readonly int PROPERTY_RECORD_NAME = 1;
+        private static readonly int PROPERTY_RECORD_VALUE = 2;        
         /// <summary>
         /// Buffer capacity for one product code as the enumeration calls fill it; a braced GUID
         /// string is 38 characters, plus one for the terminating null gives 39.
@@ -277,7 +278,7 @@ namespace MsiCleaner.Model
         public static MsiResult SetMsiProperty(string packagePath, string property, object value)
         {
             // Holds the code of the last native step that ran; the catch overwrites it with the
-            // last Win32 error if something throws.
+            // last Win32 error if something throws, or with ERROR_FUNCTION_FAILED where that is 0.
             uint result;
 
             // The handle of the record.
@@ -305,7 +306,7 @@ namespace MsiCleaner.Model
                 {
                     // The ? placeholder is bound from field 1 of hQueryParams at execute time, so
                     // the property name is never spliced into the SQL text.
-                    var query = "SELECT `Value` FROM `Property` WHERE `Property`=?";
+                    var query = "SELECT `Property`, `Value` FROM `Property` WHERE `Property`=?";
                     result = MsiDatabaseOpenView(hDatabase, query, out hView);
                     if (result == ERROR_SUCCESS)
                     {
@@ -319,8 +320,8 @@ namespace MsiCleaner.Model
                             result = MsiViewFetch(hView, out hSummaryInfo);
                             if (result == ERROR_SUCCESS)
                             {
-                                // Only Value was selected, yet the name is written back into field
-                                // 0 because the replace below works on the fetched record.
+                                // The replace below finds the row by its primary key, the name in
+                                // field 1 of the fetched record.
                                 result = MsiRecordSetString(hSummaryInfo, PROPERTY_RECORD_NAME, property);
                                 if (result == ERROR_SUCCESS)
                                 {
@@ -369,8 +370,13 @@ namespace MsiCleaner.Model
             }
             catch (Exception)
             {
-                // Retrieve the latest error.
+                // Retrieve the latest error; a managed exception, such as the failed cast,
+                // sets none.
                 result = (uint)Marshal.GetLastWin32Error();
+                if (result == ERROR_SUCCESS)
+                {
+                    result = ERROR_FUNCTION_FAILED;
+                }
             }
             finally
             {

@@ -227,50 +227,71 @@ static const char *find_keyword(const char *sql, const char *word)
     return NULL;
 }
 
-/* Copies the non-null fields of from into to, as strings, from field first on: libmsi reads a
+/* Copies field i of from into field j of to, as a string, where it isn't null: libmsi reads a
  * string field as the integer it spells where an integer column asks for one. */
-static void copy_fields(LibmsiRecord *from, LibmsiRecord *to, guint first)
+static void copy_field(LibmsiRecord *from, guint i, LibmsiRecord *to, guint j)
 {
-    guint count = from ? libmsi_record_get_field_count(from) : 0;
-    for (guint i = 1; i <= count; i++) {
-        if (!libmsi_record_is_null(from, i)) {
-            char *value = libmsi_record_get_string(from, i);
-            libmsi_record_set_string(to, first + i - 1, value);
-            g_free(value);
-        }
+    if (!libmsi_record_is_null(from, i)) {
+        char *value = libmsi_record_get_string(from, i);
+        libmsi_record_set_string(to, j, value);
+        g_free(value);
     }
 }
 
-/* MSIMODIFY_REPLACE with the primary keys unchanged: the view's columns are written back with
- * an UPDATE of the row that the view selected, by its own WHERE and execute parameters. */
+/* Whether name is one of the fields of record. */
+static gboolean has_field(LibmsiRecord *record, const char *name)
+{
+    guint count = record ? libmsi_record_get_field_count(record) : 0;
+    gboolean found = FALSE;
+    for (guint i = 1; i <= count && !found; i++) {
+        char *field = libmsi_record_get_string(record, i);
+        found = g_strcmp0(field, name) == 0;
+        g_free(field);
+    }
+    return found;
+}
+
+/* MSIMODIFY_REPLACE with the primary keys unchanged: the view must hold each of the table's
+ * primary keys, and its other columns are written back with an UPDATE of the row that the view
+ * selected, by its own WHERE and execute parameters. */
 static unsigned replace_row(struct slot *v, LibmsiRecord *row)
 {
     const char *from = find_keyword(v->text, "FROM");
     if (from == NULL)
         return ERROR_INVALID_PARAMETER;
     const char *where = find_keyword(from, "WHERE");
-    char *table = g_strstrip(where ? g_strndup(from + 4, where - from - 4) : g_strdup(from + 4));
+    char *table = g_strstrip(g_strdelimit(where ? g_strndup(from + 4, where - from - 4) : g_strdup(from + 4), "`", ' '));
+    LibmsiRecord *keys = libmsi_database_get_primary_keys(v->db, table, NULL);
     LibmsiRecord *names = libmsi_query_get_column_info(LIBMSI_QUERY(v->obj), LIBMSI_COL_INFO_NAMES, NULL);
     guint columns = names ? libmsi_record_get_field_count(names) : 0;
     guint extra = v->params ? libmsi_record_get_field_count(v->params) : 0;
+    guint held = 0, set = 0;
+    LibmsiRecord *values = libmsi_record_new(columns + extra);
     GString *sql = g_string_new(NULL);
-    g_string_printf(sql, "UPDATE %s SET ", table);
+    g_string_printf(sql, "UPDATE `%s` SET ", table);
     for (guint i = 1; i <= columns; i++) {
         char *name = libmsi_record_get_string(names, i);
-        g_string_append_printf(sql, "%s`%s` = ?", i > 1 ? ", " : "", name);
+        if (has_field(keys, name)) {
+            held++;
+        } else {
+            g_string_append_printf(sql, "%s`%s` = ?", set > 0 ? ", " : "", name);
+            copy_field(row, i, values, ++set);
+        }
         g_free(name);
     }
     if (where)
         g_string_append_printf(sql, " %s", where);
-    LibmsiRecord *values = libmsi_record_new(columns + extra);
-    copy_fields(row, values, 1);
-    copy_fields(v->params, values, columns + 1);
-    LibmsiQuery *update = columns > 0 ? libmsi_query_new(v->db, sql->str, NULL) : NULL;
+    for (guint i = 1; i <= extra; i++)
+        copy_field(v->params, i, values, set + i);
+    gboolean all_keys = keys && held == libmsi_record_get_field_count(keys);
+    LibmsiQuery *update = all_keys && set > 0 ? libmsi_query_new(v->db, sql->str, NULL) : NULL;
     gboolean done = update && libmsi_query_execute(update, values, NULL);
     if (update)
         g_object_unref(update);
     if (names)
         g_object_unref(names);
+    if (keys)
+        g_object_unref(keys);
     g_object_unref(values);
     g_string_free(sql, TRUE);
     g_free(table);
