@@ -282,7 +282,7 @@ namespace MsiCleaner.Model
             uint result;
 
             // The handle of the record.
-            var hSummaryInfo = IntPtr.Zero;
+            var hRecord = IntPtr.Zero;
 
             // The handle of the database.
             var hDatabase = IntPtr.Zero;
@@ -317,12 +317,12 @@ namespace MsiCleaner.Model
                         result = MsiViewExecute(hView, hQueryParams);
                         if (result == ERROR_SUCCESS)
                         {
-                            result = MsiViewFetch(hView, out hSummaryInfo);
+                            result = MsiViewFetch(hView, out hRecord);
                             if (result == ERROR_SUCCESS)
                             {
                                 // The replace below finds the row by its primary key, the name in
                                 // field 1 of the fetched record.
-                                result = MsiRecordSetString(hSummaryInfo, PROPERTY_RECORD_NAME, property);
+                                result = MsiRecordSetString(hRecord, PROPERTY_RECORD_NAME, property);
                                 if (result == ERROR_SUCCESS)
                                 {
                                     // Set the valeu to record.
@@ -332,11 +332,11 @@ namespace MsiCleaner.Model
                                         // any other value is cast to string, so a value that is
                                         // neither int nor string throws InvalidCastException,
                                         // which the catch below handles.
-                                        result = MsiRecordSetInteger(hSummaryInfo, PROPERTY_RECORD_VALUE, (int)value);
+                                        result = MsiRecordSetInteger(hRecord, PROPERTY_RECORD_VALUE, (int)value);
                                     }
                                     else
                                     {
-                                        result = MsiRecordSetString(hSummaryInfo, PROPERTY_RECORD_VALUE, (string)value);
+                                        result = MsiRecordSetString(hRecord, PROPERTY_RECORD_VALUE, (string)value);
                                     }
 
                                     if (result == ERROR_SUCCESS)
@@ -345,7 +345,7 @@ namespace MsiCleaner.Model
                                         var mode = MSIMODIFYMODE.MSIMODIFY_REPLACE;
                                         // Replaces the fetched row with the edited record through
                                         // the open view.
-                                        result = MsiViewModify(hView, (int)mode, hSummaryInfo);
+                                        result = MsiViewModify(hView, (int)mode, hRecord);
                                         if (result == ERROR_SUCCESS)
                                         {
                                             // Close 
@@ -381,7 +381,7 @@ namespace MsiCleaner.Model
             finally
             {
                 // Close all handles.
-                MsiCloseHandle(hSummaryInfo);
+                MsiCloseHandle(hRecord);
                 // Closing order runs from record, to query parameters, to view, to database.
                 MsiCloseHandle(hQueryParams);
                 MsiCloseHandle(hView);
