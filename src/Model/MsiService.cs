@@ -223,11 +223,11 @@ namespace MsiCleaner.Model
             string v = null;
 
             // Suppresses any dialog boxes regardless of the user interface level.
-            var uiHandler = IntPtr.Zero;
+            var hWnd = IntPtr.Zero;
             // Set before opening the package so that opening it cannot raise any installer dialog.
             // This changes the UI level for later installer calls in the process too, until it is
             // set again.
-            MsiSetInternalUI(INSTALLUILEVEL.INSTALLUILEVEL_NONE, ref uiHandler);
+            MsiSetInternalUI(INSTALLUILEVEL.INSTALLUILEVEL_NONE, ref hWnd);
 
             // The handle of the installation package.
             var hPackage = IntPtr.Zero;
@@ -510,10 +510,10 @@ namespace MsiCleaner.Model
             }
 
             // Set the UI level.
-            var par = IntPtr.Zero;
+            var hWnd = IntPtr.Zero;
             // Replaces the UI level for this and later installer calls in the process, including
             // the one set in GetMsiProperty.
-            MsiSetInternalUI(uiLevel, ref par);
+            MsiSetInternalUI(uiLevel, ref hWnd);
 
             // Execute the installation.
             var result = MsiInstallProduct(packagePath, commandLine);
@@ -547,8 +547,8 @@ namespace MsiCleaner.Model
             }
 
             // Set the UI level.
-            var par = IntPtr.Zero;
-            MsiSetInternalUI(uiLevel, ref par);
+            var hWnd = IntPtr.Zero;
+            MsiSetInternalUI(uiLevel, ref hWnd);
 
             // Execute the uninstall.
             var result = MsiConfigureProductEx(productCode, INSTALLLEVEL.INSTALLLEVEL_DEFAULT, INSTALLSTATE.INSTALLSTATE_ABSENT, commandLine);
