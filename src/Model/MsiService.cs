@@ -325,7 +325,7 @@ namespace MsiCleaner.Model
                                 result = MsiRecordSetString(hRecord, PROPERTY_RECORD_NAME, property);
                                 if (result == ERROR_SUCCESS)
                                 {
-                                    // Set the valeu to record.
+                                    // Set the value to record.
                                     if (value is int)
                                     {
                                         // Integer values are stored through the integer setter;
@@ -342,10 +342,9 @@ namespace MsiCleaner.Model
                                     if (result == ERROR_SUCCESS)
                                     {
                                         // Rewrite from the record 
-                                        var mode = MSIMODIFYMODE.MSIMODIFY_REPLACE;
                                         // Replaces the fetched row with the edited record through
                                         // the open view.
-                                        result = MsiViewModify(hView, (int)mode, hRecord);
+                                        result = MsiViewModify(hView, (int)MSIMODIFYMODE.MSIMODIFY_REPLACE, hRecord);
                                         if (result == ERROR_SUCCESS)
                                         {
                                             // Close 
@@ -469,7 +468,7 @@ namespace MsiCleaner.Model
             {
                 // The zero is the reserved argument, and a nonzero result ends the enumeration
                 // just as it does for GetInstalledProducts.
-                if (MsiEnumRelatedProducts(upgradeCode, 0, i, sb) != 0)
+                if (MsiEnumRelatedProducts(upgradeCode, 0, i, sb) != ERROR_SUCCESS)
                 {
                     break;
                 }
